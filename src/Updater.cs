@@ -160,7 +160,7 @@ public static class Updater
 
     private static string SafePath(string dir, string rel)
     {
-        string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         string full = Path.GetFullPath(Path.Combine(root, rel));
         if (Path.IsPathRooted(rel) || !full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("ruta no permitida en el manifest: " + rel);
