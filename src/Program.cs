@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Diagnostics;
 
 public static class Program
 {
@@ -12,6 +13,9 @@ public static class Program
         Console.WriteLine();
         if (result.RestartNeeded)
         {
+            // On Unix a downloaded file has no exec bit, and Process.Start refuses to run it without one.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("chmod", "+x \"" + Process.GetCurrentProcess().MainModule.FileName + ".new\"").WaitForExit();
             string error = Updater.RestartIntoNewLauncher();
             if (error != null)
             {

@@ -127,6 +127,17 @@ public class UpdaterTests : IClassFixture<PatchServer>
     }
 
     [Fact]
+    public void LauncherIsStagedAsNewForTheRestart()
+    {
+        string launcher = Path.Combine(Game("self"), Updater.LauncherName);
+        File.WriteAllText(launcher, "running");
+        Updater.Result result = Run("self", Line("self", Updater.LauncherName, Bytes(5000, 7)));
+        Assert.True(result.Ok && result.RestartNeeded, result.Error);
+        Assert.Equal(Bytes(5000, 7), File.ReadAllBytes(launcher + ".new"));
+        Assert.Equal("running", File.ReadAllText(launcher));
+    }
+
+    [Fact]
     public void RefusedInputFailsWithUpdatersError()
     {
         Assert.Contains("manifest invalido", Run("bad", "abc 1 - x.txt").Error);
