@@ -173,7 +173,7 @@ public static class Updater
         Directory.CreateDirectory(Path.GetDirectoryName(target));
         string part = target + ".part";
         long existing = File.Exists(part) ? new FileInfo(part).Length : 0;
-        if (existing > e.Size) { File.Delete(part); existing = 0; }
+        if (existing >= e.Size) { File.Delete(part); existing = 0; }
 
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
         req.Timeout = 30000;
